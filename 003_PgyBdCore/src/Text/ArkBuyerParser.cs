@@ -71,7 +71,7 @@ public static class ArkBuyerParser
         var city = GetStr(d, "city");
         if (!string.IsNullOrWhiteSpace(city))
         {
-            var p = city.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            var p = city.Split(' ').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
             if (p.Length >= 2) { t.Province = p[0]; t.City = p[^1]; }
             else t.City = city;
         }

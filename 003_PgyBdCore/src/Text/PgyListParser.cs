@@ -162,7 +162,7 @@ public static class PgyListParser
 
     private static string ToCamel(string snake)
     {
-        var parts = snake.Split('_', StringSplitOptions.RemoveEmptyEntries);
+        var parts = snake.Split(new[] { '_' }, StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0) return snake;
         return parts[0] + string.Concat(parts.Skip(1).Select(p => char.ToUpperInvariant(p[0]) + p[1..]));
     }
