@@ -1,4 +1,6 @@
+using System.Configuration;
 using PgyBd.Core.Data;
+using PgyBd.StubServer;
 
 namespace PgyBd.Tests;
 
@@ -18,4 +20,13 @@ internal static class TempDb
         db.EnsureCreated();
         return db;
     }
+}
+
+/// <summary>测试共用的替身服务器，地址取测试项目的 App.config。</summary>
+internal static class Stubs
+{
+    private static readonly Lazy<StubServer.StubServer> Lazy = new(() =>
+        StubServer.StubServer.Start(ConfigurationManager.AppSettings["CloudUrl"]));
+
+    public static StubServer.StubServer Server => Lazy.Value;
 }
