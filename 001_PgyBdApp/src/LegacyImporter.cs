@@ -10,6 +10,7 @@ using System.Globalization;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
+using PgyBd.Core.Cloud;
 using PgyBd.Core.Data;
 using PgyBd.Core.Domain;
 

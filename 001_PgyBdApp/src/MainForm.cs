@@ -111,7 +111,7 @@ public sealed class MainForm : Form
         _body = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(246, 247, 249) };
 
         _grid = CreateGrid();
-        _search = new TextBox { PlaceholderText = "搜索昵称 / 小红书号" };
+        _search = new TextBox();
         _gridMinSale = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         _logGrid = CreateGrid();
         _lblAccount = new Label { AutoSize = true, ForeColor = Ui.TextSub };
@@ -302,7 +302,7 @@ public sealed class MainForm : Form
 
     // ---------------- 样式 / 数据 ----------------
 
-    private static UiCard ToolbarCard(params Control[] items)
+    internal static UiCard ToolbarCard(params Control[] items)
     {
         var card = new UiCard { Dock = DockStyle.Top, Height = Ui.Px(56), Padding = new Padding(Ui.Px(12), Ui.Px(11), Ui.Px(12), Ui.Px(11)) };
         var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.Transparent, WrapContents = false, AutoScroll = false };
@@ -500,7 +500,7 @@ public sealed class MainForm : Form
         var rows = _logs.Recent(1000).Select(l =>
         {
             var time = l.CreatedAt.ToLocalTime();
-            var level = l.Level == OpLevel.Warn ? "提醒" : l.Level == OpLevel.Error ? "错误" : "";
+            var level = l.Level == OpLevel.Warn ? "提醒" : l.Level == OpLevel.Err ? "错误" : "";
             return new { 时间 = time.ToString("MM-dd HH:mm:ss"), 分类 = l.Category, 级别 = level, 对象 = l.Target ?? "", 内容 = l.Message };
         }).ToList();
         _logGrid.DataSource = rows;
@@ -619,6 +619,8 @@ public sealed class MainForm : Form
         _licTimer.Start();
         StartProbeWatcher();
         await RefreshLicenseUiAsync();
+        // 启动时停在采集页：此时就启动它的浏览器
+        if (_collect != null) await _collect.EnsureBrowserAsync();
     }
 
     private async Task RefreshLicenseUiAsync()
