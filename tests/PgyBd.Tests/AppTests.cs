@@ -107,4 +107,46 @@ public class AppTests
         Assert.Equal(("离线自检", 1), (All<UiTabBar>(form).Single().License, All<UiTabBar>(form).Single().SelectedIndex));
         Assert.Contains(form.Controls.OfType<StatusStrip>().Single().Items.Cast<ToolStripItem>(), i => i.Text == "达人 2");
     });
+
+    [Fact]
+    public void SignedInWindow_ShowsRefusedLicenceAndProbesOnTrigger() => UiThread.Run(async () =>
+    {
+        _ = Stubs.Server;
+        var db = TempDb.Create();
+        var store = new TalentStore(db);
+        var logs = new OpLogStore(db);
+        var cloud = new CloudService(db, store);
+        await cloud.LoginAsync("bd01", "pw");
+        using var form = new MainForm(db, store, logs, cloud);
+        form.Show();
+        var bar = All<UiTabBar>(form).Single();
+        await Until(() => bar.License == "未授权");
+        Assert.Equal(("bd01", UiKit.Danger), (bar.Account, bar.LicenseColor));
+        var dir = Ui.LocalPath("_probe_captures");
+        Directory.CreateDirectory(dir);
+        var before = Directory.GetFiles(dir, "probe_*.html").Length;
+        File.WriteAllText(Path.Combine(dir, "probe.trigger"), "");
+        await Until(() => Directory.GetFiles(dir, "probe_*.html").Length == before + 1);
+        Assert.Contains(logs.Recent(10), l => l.Category == "探查");
+        Assert.False(File.Exists(Path.Combine(dir, "probe.trigger")));
+        form.Close();
+    });
+
+    [Fact]
+    public void AccountCentre_ShowsLicenceStateAndAsksForRelogin() => UiThread.Run(async () =>
+    {
+        _ = Stubs.Server;
+        var db = TempDb.Create();
+        var store = new TalentStore(db);
+        var cloud = new CloudService(db, store);
+        await cloud.LoginAsync("bd01", "pw");
+        using var dlg = new AccountPanel(cloud);
+        var asked = false;
+        dlg.NeedRelogin += () => asked = true;
+        dlg.Show();
+        await Until(() => All<Label>(dlg).Any(l => l.Text.StartsWith("授权：未授权")));
+        Assert.Contains(All<Label>(dlg), l => l.Text == "账号：bd01");
+        All<UiButton>(dlg).Single().PerformClick();
+        Assert.True(asked);
+    });
 }
