@@ -13,19 +13,11 @@ public sealed class AccountPanel : Form
 
     public AccountPanel(CloudService cloud)
     {
-        Text = "用户中心";
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = false;
-        StartPosition = FormStartPosition.CenterParent;
-        BackColor = UiKit.Card;
-        Font = UiKit.F(9.5f, FontStyle.Regular);
-        ClientSize = new Size(Ui.Px(340), Ui.Px(170));
         var relogin = new UiButton("重新登录", BtnKind.Secondary);
         relogin.Click += (_, _) => { Close(); NeedRelogin?.Invoke(); };
-        var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = new Padding(Ui.Px(28), Ui.Px(24), 0, 0) };
-        panel.Controls.AddRange(new Control[] { new Label { AutoSize = true, Text = "账号：" + (cloud.Account ?? "未登录") }, _license, relogin });
+        var panel = Ui.Dialog(this, "用户中心", FormStartPosition.CenterParent, new Size(340, 170),
+            new Label { AutoSize = true, Text = "账号：" + (cloud.Account ?? "未登录") }, _license, relogin);
         foreach (Control c in panel.Controls) c.Margin = new Padding(0, 0, 0, Ui.Px(14));
-        Controls.Add(panel);
         Load += async (_, _) =>
         {
             var lic = await cloud.RefreshLicenseAsync();

@@ -15,16 +15,8 @@ public sealed class LoginForm : Form
     public LoginForm(CloudService cloud)
     {
         _cloud = cloud;
-        Text = "登录 - " + Ui.TitleWithVersion();
-        FormBorderStyle = FormBorderStyle.FixedDialog;
-        MaximizeBox = MinimizeBox = false;
-        StartPosition = FormStartPosition.CenterScreen;
-        BackColor = UiKit.Card;
-        Font = UiKit.F(9.5f, FontStyle.Regular);
-        ClientSize = new Size(Ui.Px(360), Ui.Px(230));
-        var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = new Padding(Ui.Px(40), Ui.Px(20), 0, 0) };
-        panel.Controls.AddRange(new Control[] { new Label { Text = "账号", AutoSize = true }, _account, new Label { Text = "密码", AutoSize = true }, _password, _btn, _msg });
-        Controls.Add(panel);
+        Ui.Dialog(this, "登录 - " + Ui.TitleWithVersion(), FormStartPosition.CenterScreen, new Size(360, 230),
+            new Label { Text = "账号", AutoSize = true }, _account, new Label { Text = "密码", AutoSize = true }, _password, _btn, _msg);
         AcceptButton = _btn;
         _account.Text = cloud.Account ?? "";
         _btn.Click += async (_, _) => await LoginAsync();

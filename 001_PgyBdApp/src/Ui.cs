@@ -23,6 +23,22 @@ public static class Ui
     public static string LocalPath(params string[] parts) =>
         Path.Combine(new[] { AppDomain.CurrentDomain.BaseDirectory }.Concat(parts).ToArray());
 
+    /// <summary>固定大小的白底对话框，内容自上而下排列。</summary>
+    public static FlowLayoutPanel Dialog(Form f, string title, FormStartPosition start, Size size, params Control[] items)
+    {
+        f.Text = title;
+        f.FormBorderStyle = FormBorderStyle.FixedDialog;
+        f.MaximizeBox = f.MinimizeBox = false;
+        f.StartPosition = start;
+        f.BackColor = UiKit.Card;
+        f.Font = UiKit.F(9.5f, FontStyle.Regular);
+        f.ClientSize = new Size(Px(size.Width), Px(size.Height));
+        var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = new Padding(Px(32), Px(20), 0, 0) };
+        panel.Controls.AddRange(items);
+        f.Controls.Add(panel);
+        return panel;
+    }
+
     private static float ReadScale()
     {
         try { using var g = Graphics.FromHwnd(IntPtr.Zero); return g.DpiX / 96f; }
