@@ -55,11 +55,9 @@ public class AppTests
     [Fact]
     public void CollectPage_StoresQueuesAndLogsCreatorsFromListReplies() => UiThread.Run(async () =>
     {
-        _ = Stubs.Server;
-        var db = TempDb.Create();
-        var store = new TalentStore(db);
+        var (db, store, cloud) = TempDb.WithCloud();
         var logs = new OpLogStore(db);
-        using var page = new CollectPanel(store, logs, new CloudService(db, store));
+        using var page = new CollectPanel(store, logs, cloud);
         await page.EnsureBrowserAsync();
         await All<BrowserPanel>(page).Single().ExecuteAsync("location.href='/buyers'");
         await Until(() => store.Count() == 4);
@@ -74,10 +72,7 @@ public class AppTests
     [Fact]
     public void Login_RefusesEmptyFieldsThenSignsIn() => UiThread.Run(async () =>
     {
-        _ = Stubs.Server;
-        var db = TempDb.Create();
-        var store = new TalentStore(db);
-        var cloud = new CloudService(db, store);
+        var (db, store, cloud) = TempDb.WithCloud();
         using var form = new LoginForm(cloud);
         form.Show();
         var boxes = All<TextBox>(form).ToList();
@@ -111,11 +106,8 @@ public class AppTests
     [Fact]
     public void SignedInWindow_ShowsRefusedLicenceAndProbesOnTrigger() => UiThread.Run(async () =>
     {
-        _ = Stubs.Server;
-        var db = TempDb.Create();
-        var store = new TalentStore(db);
+        var (db, store, cloud) = TempDb.WithCloud();
         var logs = new OpLogStore(db);
-        var cloud = new CloudService(db, store);
         await cloud.LoginAsync("bd01", "pw");
         using var form = new MainForm(db, store, logs, cloud);
         form.Show();
@@ -135,10 +127,7 @@ public class AppTests
     [Fact]
     public void AccountCentre_ShowsLicenceStateAndAsksForRelogin() => UiThread.Run(async () =>
     {
-        _ = Stubs.Server;
-        var db = TempDb.Create();
-        var store = new TalentStore(db);
-        var cloud = new CloudService(db, store);
+        var (_, _, cloud) = TempDb.WithCloud();
         await cloud.LoginAsync("bd01", "pw");
         using var dlg = new AccountPanel(cloud);
         var asked = false;

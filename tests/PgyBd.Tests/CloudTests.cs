@@ -7,18 +7,10 @@ namespace PgyBd.Tests;
 
 public class CloudTests
 {
-    private static (AppDatabase, TalentStore, CloudService) New()
-    {
-        _ = Stubs.Server;
-        var db = TempDb.Create();
-        var store = new TalentStore(db);
-        return (db, store, new CloudService(db, store));
-    }
-
     [Fact]
     public async Task Login_PersistsSessionForTheNextStart()
     {
-        var (db, store, cloud) = New();
+        var (db, store, cloud) = TempDb.WithCloud();
         Assert.False((await cloud.LoginAsync("bd01", "")).Ok);
         Assert.False(cloud.HasSession);
         Assert.Equal((true, ""), await cloud.LoginAsync("bd01", "pw"));
@@ -32,7 +24,7 @@ public class CloudTests
     [Fact]
     public async Task Push_SendsCollectedTimeAsSrcAtAndEmptiesQueue()
     {
-        var (db, store, cloud) = New();
+        var (db, store, cloud) = TempDb.WithCloud();
         var id = Guid.NewGuid().ToString("N").Substring(0, 24);
         var at = new DateTime(2025, 5, 6, 7, 8, 9, DateTimeKind.Utc);
         store.Upsert(new PgyTalent { HostId = id, Nickname = "丙", SaleAmountAvg = 300_000, SaleAmountTier = "乱写", CollectedAt = at });
@@ -51,7 +43,7 @@ public class CloudTests
     [Fact]
     public async Task RefusedPush_KeepsRowsAndCountsTries()
     {
-        var (db, store, cloud) = New();
+        var (db, store, cloud) = TempDb.WithCloud();
         cloud.EnqueueTalents(new[] { new PgyTalent { HostId = "x1", CollectedAt = DateTime.UtcNow }, new PgyTalent { HostId = "x2", CollectedAt = DateTime.UtcNow } });
         using var c = db.OpenConnection();
         TalentStore.Exec(c, null, "INSERT INTO settings (key, value) VALUES ('cloud_token', 'not-issued')");
@@ -64,7 +56,7 @@ public class CloudTests
     [Fact]
     public async Task License_RefusedByServerIsNotOk()
     {
-        var (_, _, cloud) = New();
+        var (_, _, cloud) = TempDb.WithCloud();
         Assert.False((await cloud.RefreshLicenseAsync()).Ok);
         await cloud.LoginAsync("bd01", "pw");
         var lic = await cloud.RefreshLicenseAsync();

@@ -1,4 +1,5 @@
 using System.Configuration;
+using PgyBd.Core.Cloud;
 using PgyBd.Core.Data;
 using PgyBd.StubServer;
 
@@ -19,6 +20,15 @@ internal static class TempDb
         var db = new AppDatabase(Path.Combine(NewDir(), "t.db"));
         db.EnsureCreated();
         return db;
+    }
+
+    /// <summary>新库 + 达人库 + 云端客户端（替身服务器已起）。</summary>
+    public static (AppDatabase Db, TalentStore Store, CloudService Cloud) WithCloud()
+    {
+        _ = Stubs.Server;
+        var db = Create();
+        var store = new TalentStore(db);
+        return (db, store, new CloudService(db, store));
     }
 }
 

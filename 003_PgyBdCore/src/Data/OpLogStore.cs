@@ -29,7 +29,7 @@ public sealed class OpLogStore
             {
                 Id = r.GetInt64(0), Category = r.GetString(1), Level = (OpLevel)r.GetInt32(2),
                 Target = r.IsDBNull(3) ? null : r.GetString(3), Message = r.GetString(4),
-                CreatedAt = DateTime.Parse(r.GetString(5), null, System.Globalization.DateTimeStyles.RoundtripKind),
+                CreatedAt = ParseIso(r.GetString(5)) ?? default,
             });
         return list;
     }

@@ -177,7 +177,7 @@ public sealed class TalentStore
     // 时间一律按 UTC 的往返格式存
     internal static string? Iso(DateTime? d) => d?.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture);
 
-    private static DateTime? ParseIso(string? s) =>
+    internal static DateTime? ParseIso(string? s) =>
         DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var d) ? d.ToUniversalTime() : null;
 
     internal static int Scalar(SqliteConnection c, SqliteTransaction? tx, string sql, params (string, object?)[] args)
