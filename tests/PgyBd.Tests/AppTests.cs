@@ -114,6 +114,8 @@ public class AppTests
         var bar = All<UiTabBar>(form).Single();
         await Until(() => bar.License == "未授权");
         Assert.Equal(("bd01", UiKit.Danger), (bar.Account, bar.LicenseColor));
+        // 浏览器在授权之后才启动；探查要等它打开平台页
+        await Until(() => All<BrowserPanel>(form).Single().CurrentUrl.StartsWith(Stubs.PlatformUrl), 60000);
         var dir = Ui.LocalPath("_probe_captures");
         Directory.CreateDirectory(dir);
         var before = Directory.GetFiles(dir, "probe_*.html").Length;
