@@ -21,7 +21,7 @@ public sealed class MainForm : Form
     /// Used as the caption of every message box; the window title comes from Ui.TitleWithVersion
     /// instead.
     /// </summary>
-    private const string AppTitle = "小红书蒲公英邀约助手";
+    internal const string AppTitle = "小红书蒲公英邀约助手";
 
     private readonly AppDatabase _db;
     private readonly TalentStore _talents;

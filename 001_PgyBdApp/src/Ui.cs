@@ -13,7 +13,7 @@ public static class Ui
     public static string TitleWithVersion()
     {
         var v = typeof(Ui).Assembly.GetName().Version;
-        return $"小红书蒲公英邀约助手 v{v.Major}.{v.Minor}.{v.Build}";
+        return $"{MainForm.AppTitle} v{v.Major}.{v.Minor}.{v.Build}";
     }
 
     /// <summary>按屏幕 DPI 缩放像素（96 DPI = 1 倍）。</summary>
