@@ -124,16 +124,20 @@ public static class LegacyImporter
                 // contacts reports only at the end.
                 if (talentBatch.Count >= batch)
                 {
-                    var (ins, upd) = talents.UpsertMany(talentBatch);
-                    imported += ins + upd;
-                    cloud?.EnqueueTalents(talentBatch);
+                    // 先取出本批并清空，失败也不随后续行重试、重复计数；入库失败则整批记失败（本行由外层记）
+                    var rows = talentBatch.ToArray();
                     talentBatch.Clear();
+                    int ins, upd;
+                    try { (ins, upd) = talents.UpsertMany(rows); }
+                    catch { failed += rows.Length - 1; throw; }
+                    imported += ins + upd;
+                    cloud?.EnqueueTalents(rows);
                     report?.Invoke(read, total, $"已导入 {imported}");
                 }
                 if (contactIds.Count >= batch)
                 {
-                    foreach (var id in contactIds) cloud?.EnqueueWithContact(id);
-                    contactIds.Clear();
+                    try { foreach (var id in contactIds) cloud?.EnqueueWithContact(id); }
+                    finally { contactIds.Clear(); }
                 }
             }
             catch { failed++; }
