@@ -183,7 +183,7 @@ public static class LegacyImporter
         r.IsDBNull(i) ? null : (string.IsNullOrWhiteSpace(r.GetString(i)) ? null : r.GetString(i).Trim());
 
     private static int? Int(SqliteDataReader r, int i) =>
-        r.IsDBNull(i) ? null : (int?)SafeInt(r, i);
+        r.IsDBNull(i) ? null : SafeInt(r, i);
     private static int? SafeInt(SqliteDataReader r, int i)
     {
         // A value GetInt32 cannot convert yields null instead of failing the row.

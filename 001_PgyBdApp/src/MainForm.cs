@@ -626,7 +626,7 @@ public sealed class MainForm : Form
     private async Task RefreshLicenseUiAsync()
     {
         var lic = await _cloud.RefreshLicenseAsync();
-        _tabBar.Account = (_cloud.Account) ?? "";
+        _tabBar.Account = _cloud.Account ?? "";
         // Three days or fewer use the warning colour, e.g. 3 days shows as a warning and 4 as OK.
         // A failed licence check shows "未授权" in the danger colour.
         if (lic.Ok) { _tabBar.License = $"授权剩 {lic.DaysLeft} 天"; _tabBar.LicenseColor = lic.DaysLeft <= 3 ? UiKit.Warn : UiKit.Ok; }

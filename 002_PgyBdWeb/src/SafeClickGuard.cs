@@ -69,7 +69,7 @@ public static class SafeClickGuard
         var target = exactText.Replace("\\", "\\\\").Replace("'", "\\'");
         // Entries are lowercased here so the script can compare them against the lowercased
         // element text.
-        var blk = string.Join(",", System.Linq.Enumerable.Select(Blacklist,
+        var blk = string.Join(",", Blacklist.Select(
             w => "'" + w.Replace("'", "\\'").ToLowerInvariant() + "'"));
         // The script returns a status string: REFUSED:not-found when no leaf has exactly the
         // target text, REFUSED:danger-word when that text holds a blacklist word,
