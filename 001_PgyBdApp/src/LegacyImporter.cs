@@ -35,12 +35,12 @@ public static class LegacyImporter
     {
         if (!File.Exists(legacyDbPath)) throw new FileNotFoundException("找不到历史库", legacyDbPath);
 
-        var qb = new SqliteConnectionStringBuilder
+        var csb = new SqliteConnectionStringBuilder
         {
             DataSource = legacyDbPath,
             Mode = SqliteOpenMode.ReadOnly
         };
-        using var src = new SqliteConnection(qb.ToString());
+        using var src = new SqliteConnection(csb.ToString());
         src.Open();
 
         int total;

@@ -93,10 +93,10 @@ public static class ArkBuyerParser
         AddStr(bag, d, "max_klive_seller_real_income_amt", "maxLiveIncomeAmt");
         AddStrArray(bag, d, "content_categorys", "contentCategories");
         // 类目树保结构（基础表 Categories 不覆盖）
-        if (d.TryGetProperty("distribution_category", out var dc2) && dc2.ValueKind == JsonValueKind.Array)
+        if (d.TryGetProperty("distribution_category", out var dc) && dc.ValueKind == JsonValueKind.Array)
         {
             var cats = new List<object?>();
-            foreach (var it in dc2.EnumerateArray())
+            foreach (var it in dc.EnumerateArray())
             {
                 var first = GetStr(it, "first_category");
                 if (string.IsNullOrWhiteSpace(first)) continue;
