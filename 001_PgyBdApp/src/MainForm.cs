@@ -108,7 +108,7 @@ public sealed class MainForm : Form
         try { Icon = new Icon(Ui.LocalPath("app.ico")); } catch { }
 
         _tabBar = new UiTabBar();
-        _body = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(246, 247, 249) };
+        _body = new Panel { Dock = DockStyle.Fill, BackColor = UiKit.Bg };
 
         _grid = CreateGrid();
         _search = new TextBox();
